@@ -1,0 +1,7 @@
+namespace Launchie
+{
+    /// <summary>
+    /// Raised with no arguments when a launcher operation completes.
+    /// </summary>
+    public delegate void OnDone();
+}
