@@ -319,6 +319,20 @@ namespace Launchie
         [DllImport("libc", EntryPoint = "uname")]
         static extern int uname(IntPtr buf);
 
+        private bool isOSX()
+        {
+            // The first field uname fills is the system's name
+            IntPtr buf = Marshal.AllocHGlobal(8192);
+            try
+            {
+                return uname(buf) == 0 && Marshal.PtrToStringAnsi(buf) == "Darwin";
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buf);
+            }
+        }
+
         private void copyStream(Stream input, Stream output)
         {
             byte[] bytes = new byte[16384];
