@@ -19,7 +19,9 @@ namespace Launchie.Tests
 
             Response response = request.GetResponse();
 
-            Assert.StartsWith("GET /versions.txt HTTP/1.1\n", heads.Take());
+            string head = heads.Take();
+            Assert.StartsWith("GET /versions.txt HTTP/1.1\n", head);
+            Assert.Contains("x-launcher:test\n", head);
             Assert.Equal("5", response.Headers["Content-Length"]);
             Assert.Equal("a: b", response.Headers["X-Note"]);
             Assert.Equal("hello", new StreamReader(response.ResponseStream).ReadToEnd());
