@@ -371,7 +371,8 @@ namespace Launchie
                 if (this.debug)
                     File.AppendAllText(ERROR_LOG_PATH, "[" + DateTime.Now.ToString() + "] " + e.ToString() + "\n\n");
 
-                this.onerror_handler(e);
+                if (this.onerror_handler != null)
+                    this.onerror_handler(e);
             }
         }
 
@@ -682,6 +683,7 @@ namespace Launchie
                 while (!tempDir.Exists)
                     tempDir.Refresh();
 
+                using (stream)
                 using (Stream output = File.Open(tempDir.FullName + this.path_char + "patch.zip", FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     int read;
@@ -699,7 +701,8 @@ namespace Launchie
 
                             this.progress = tempA / this.size;
 
-                            this.onprogress_handler(this.progress);
+                            if (this.onprogress_handler != null)
+                                this.onprogress_handler(this.progress);
                         }
                     }
 
@@ -713,7 +716,8 @@ namespace Launchie
                 {
                     this.progress = 100;
 
-                    this.onprogress_handler(this.progress);
+                    if (this.onprogress_handler != null)
+                        this.onprogress_handler(this.progress);
                 }
 
                 this.downloaded = true;
@@ -784,6 +788,7 @@ namespace Launchie
                     WebResponse response = requestSize.GetResponse();
 
                     content_length = response.Headers.Get("Content-Length");
+                    response.Close();
 
                 }
                 else
@@ -799,6 +804,7 @@ namespace Launchie
                     responseArchive = requestArchive.GetResponse();
 
                     content_length = responseArchive.Headers.Get("Content-Length");
+                    requestArchive.Close();
 
                 }
 
@@ -806,7 +812,8 @@ namespace Launchie
                 {
                     this.size = -1;
                     this.progress = 100;
-                    this.onprogress_handler(this.progress);
+                    if (this.onprogress_handler != null)
+                        this.onprogress_handler(this.progress);
                 }
                 
             }
@@ -898,12 +905,14 @@ namespace Launchie
                                 sizeDone += byteLength;
                             }
                             destinationFileStream.Close();
+                            entryStream.Close();
 
                             n++;
 
                             this.progress = ((double)n) * 100 / total;
 
-                            this.onprogress_handler(this.progress);
+                            if (this.onprogress_handler != null)
+                                this.onprogress_handler(this.progress);
                         }
                         else
                         {
@@ -918,7 +927,8 @@ namespace Launchie
 
                     this.progress = 100;
 
-                    this.onprogress_handler(this.progress);
+                    if (this.onprogress_handler != null)
+                        this.onprogress_handler(this.progress);
 
                     this.progress = 0;
                     

@@ -50,6 +50,8 @@ namespace Launchie.HTTP
             try
             {
                 socket = new TcpClient();
+                // Timeout, in milliseconds, bounds each read of the reply; 0 and -1 wait forever.
+                socket.Client.ReceiveTimeout = Timeout;
                 // uri.Port falls back to the scheme's default when the URI gives none, e.g. 80 for
                 // http.
                 socket.Connect(uri.Host, uri.Port);

@@ -47,6 +47,9 @@ namespace Launchie.Tests
 
             Assert.IsType<WebException>(Assert.Single(this.errors));
             Assert.Contains("404", File.ReadAllText("crafty_error.txt"));
+
+            // With no error handler the error is dropped
+            Assert.Equal(-1, new Launchie(Site + "/missing", "1.0").Check());
         }
 
         [Fact]
@@ -112,6 +115,14 @@ namespace Launchie.Tests
             Assert.Equal(File.ReadAllBytes(Path.Combine(SiteFolder, "1.0_1.1", "patch.zip")), File.ReadAllBytes("__patch/0/patch.zip"));
             Assert.Equal(100, this.progress[this.progress.Count - 1]);
             Assert.Equal(1, done);
+
+            // With no progress handler the download still completes
+            launchie = new Launchie(Site, "1.0");
+            launchie.setOnError(this.errors.Add);
+            launchie.Check();
+            launchie.Download();
+            Assert.Empty(this.errors);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(SiteFolder, "1.0_1.1", "patch.zip")), File.ReadAllBytes("__patch/0/patch.zip"));
         }
 
         [Fact]
