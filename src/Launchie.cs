@@ -9,9 +9,9 @@ using System.Threading;
 using Launchie.Exceptions;
 using Launchie.HTTP;
 
-using CraftyCompress;
-using CraftyCompress.Archive;
-using CraftyCompress.Archive.Zip;
+using SharpCompress;
+using SharpCompress.Archives;
+using SharpCompress.Archives.Zip;
 
 using Directory = System.IO.Directory;
 using File = System.IO.File;
@@ -887,7 +887,7 @@ namespace Launchie
 
                     foreach (var entry in archive.Entries)
                     {
-                        var p = entry.FilePath;
+                        var p = entry.Key;
                         if (!entry.IsDirectory)
                         {
                             var unzippedFileSize = entry.Size;
