@@ -24,11 +24,11 @@ namespace Launchie
                 // Empty text falls back to the type name.
                 if (this.ex.ToString().Length != 0)
                 {
-                    GUI.Label(new Rect(0f, 0f, (float)Screen.width, (float)Screen.height), this.ex.ToString());
+                    GUI.Label(new Rect(0f, 0f, Screen.width, Screen.height), this.ex.ToString());
                 }
                 else
                 {
-                    GUI.Label(new Rect(0f, 0f, (float)Screen.width, (float)Screen.height), this.ex.GetType().ToString());
+                    GUI.Label(new Rect(0f, 0f, Screen.width, Screen.height), this.ex.GetType().ToString());
                 }
             }
         }
@@ -37,13 +37,13 @@ namespace Launchie
         {
             // Keeps this object and camera objects; empty catches let the sweep continue past
             // failures.
-            foreach (GameObject obj2 in UnityEngine.Object.FindSceneObjectsOfType(typeof(GameObject)))
+            foreach (GameObject sceneObject in UnityEngine.Object.FindSceneObjectsOfType(typeof(GameObject)))
             {
                 try
                 {
-                    if (!base.gameObject.Equals(obj2) && !obj2.GetComponent(typeof(Camera)))
+                    if (!this.gameObject.Equals(sceneObject) && !sceneObject.GetComponent(typeof(Camera)))
                     {
-                        UnityEngine.Object.DestroyImmediate(obj2);
+                        UnityEngine.Object.DestroyImmediate(sceneObject);
                     }
                 }
                 catch
@@ -51,13 +51,13 @@ namespace Launchie
                 }
             }
             // Re-queried after the first pass, so only scripts on survivors remain.
-            foreach (UnityEngine.Object obj3 in UnityEngine.Object.FindSceneObjectsOfType(typeof(MonoBehaviour)))
+            foreach (UnityEngine.Object script in UnityEngine.Object.FindSceneObjectsOfType(typeof(MonoBehaviour)))
             {
                 try
                 {
-                    if (!(obj3 is ErrorBehaviour))
+                    if (!(script is ErrorBehaviour))
                     {
-                        UnityEngine.Object.DestroyImmediate(obj3);
+                        UnityEngine.Object.DestroyImmediate(script);
                     }
                 }
                 catch
