@@ -697,9 +697,7 @@ namespace Launchie
                         {
                             length_done += read;
 
-                            double tempA = System.Convert.ToDouble(length_done * 100);
-
-                            this.progress = tempA / this.size;
+                            this.progress = length_done * 100 / this.size;
 
                             if (this.onprogress_handler != null)
                                 this.onprogress_handler(this.progress);
