@@ -23,19 +23,19 @@ namespace Launchie.HTTP
                 BinaryReader reader = new BinaryReader(stream);
                 string headerText = "";
                 char character = '\0';
-                byte stars = 0;
+                byte crlfCount = 0;
                 long maxHeaderLength = HttpWebRequest.DefaultMaximumResponseHeadersLength;
                 while (true)
                 {
-                    // Exactly one character is read each pass. stars counts an alternating \r\n
+                    // Exactly one character is read each pass. crlfCount counts an alternating \r\n
                     // run, so 4 means "\r\n\r\n".
-                    if ((stars % 2 == 0 && (character = reader.ReadChar()) == '\r') || (stars % 2 == 1 && (character = reader.ReadChar()) == '\n'))
+                    if ((crlfCount % 2 == 0 && (character = reader.ReadChar()) == '\r') || (crlfCount % 2 == 1 && (character = reader.ReadChar()) == '\n'))
                     {
-                        stars++;
+                        crlfCount++;
                     }
                     else
                     {
-                        stars = 0;
+                        crlfCount = 0;
                     }
                     headerText += character;
                     // The default limit is in kilobytes and negative means unlimited; e.g. 64
@@ -44,7 +44,7 @@ namespace Launchie.HTTP
                     {
                         throw new HTTPException("Response headers exceed the maximum length");
                     }
-                    if (stars == 4)
+                    if (crlfCount == 4)
                     {
                         break;
                     }
