@@ -57,7 +57,6 @@ namespace Launchie.HTTP
                 socket.Connect(uri.Host, uri.Port);
                 NetworkStream stream = socket.GetStream();
                 BinaryWriter bw = new BinaryWriter(stream);
-                StreamReader sr = new StreamReader(stream);
 
                 bw.Write(System.Text.Encoding.ASCII.GetBytes(method.ToUpper() + " " + uri.PathAndQuery + " HTTP/1.1\r\n"));
                 bw.Write(System.Text.Encoding.ASCII.GetBytes("Host:" + uri.Host + "\r\n"));
