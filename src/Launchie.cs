@@ -1035,7 +1035,7 @@ namespace Launchie
                 else
                 {
 
-                    string args_java = String.Format("{0} \"{1}\" {2} {3} {4}", args);
+                    string args_win = String.Format("{0} \"{1}\" {2} {3} {4}", args);
 
                     // Start loading updater
 
@@ -1057,7 +1057,7 @@ namespace Launchie
 
                     ProcessStartInfo procinfo = new ProcessStartInfo();
 
-                    procinfo.Arguments = args_java;
+                    procinfo.Arguments = args_win;
                     procinfo.WindowStyle = ProcessWindowStyle.Hidden;
                     procinfo.WorkingDirectory = Environment.CurrentDirectory;
 
